@@ -27,7 +27,7 @@ namespace DotnetSDKDemo {
                 path = args[0];
             }
 
-            string csvContents = File.ReadAllText(path + @"\Beleg_DE.txt");
+            string csvContents = File.ReadAllText(Path.Combine(path, "Beleg_DE.txt"));
             
             //Read credentials/ids from csv
             int index = csvContents.IndexOf(";");
@@ -43,7 +43,7 @@ namespace DotnetSDKDemo {
             csvContents = csvContents.Substring(index + 1, rest);
 
             //Create client for fiskaly connection
-            client = new FiskalyHttpClient(API_KEY, API_SECRET, "https://kassensichv.io/api/v1");
+            client = new FiskalyHttpClient(API_KEY, API_SECRET, Environment.GetEnvironmentVariable("KASSENSICHV_URL") ?? "https://kassensichv.io/api/v1");
 
 			//Make sure that the dotnet sdk writes any errors to a local file
 			client.ConfigureClient(new ClientConfiguration
@@ -170,7 +170,7 @@ namespace DotnetSDKDemo {
             // become separators too, e.g. a time "12:30" splits into "12" and "30".
             string temp = metadata.Replace(",", ";").Replace("{", "").Replace("}", "").Replace(":", ";");
             // Overwrites any earlier output in the same folder as the input file.
-            File.WriteAllText(path + @"\KassensichV.txt", temp);
+            File.WriteAllText(Path.Combine(path, "KassensichV.txt"), temp);
             return response;
         }
     }
