@@ -41,11 +41,12 @@ namespace Fiskaly
                 if (!request.Headers.TryAddWithoutValidation(header.Key, header.Value))
                     request.Content?.Headers.TryAddWithoutValidation(header.Key, header.Value);
             using var response = http.Send(request);
-            var answer = new MemoryStream();
-            response.Content.ReadAsStream().CopyTo(answer);
+            var stream = new MemoryStream();
+            response.Content.ReadAsStream().CopyTo(stream);
+            byte[] answer = stream.ToArray();
             if (response.IsSuccessStatusCode)
-                return new FiskalyHttpResponse { Body = answer.ToArray() };
-            string message = (int)response.StatusCode + " " + Encoding.UTF8.GetString(answer.ToArray());
+                return new FiskalyHttpResponse { Body = answer };
+            string message = (int)response.StatusCode + " " + Encoding.UTF8.GetString(answer);
             if (configuration?.DebugLevel == DebugLevel.ERRORS_ONLY && configuration.DebugFile != null)
                 File.AppendAllText(configuration.DebugFile, $"{DateTime.UtcNow:o} {method} {path}: {message}{Environment.NewLine}");
             throw new FiskalyHttpError(message);

@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
 string prefix = args[0].TrimEnd('/') + "/", tssId = args[3], clientId = args[4];
+string basePath = new Uri(prefix).AbsolutePath;
 string credentials = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(args[1] + ":" + args[2]));
 string[] vatRates = { "NORMAL", "REDUCED_1", "SPECIAL_RATE_1", "SPECIAL_RATE_2", "NULL" }, paymentTypes = { "CASH", "NON_CASH" };
 var signingKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
@@ -38,7 +39,7 @@ bool Valid(JsonNode? amounts, string name, string[] known) => amounts is JsonArr
 (int, JsonNode) Handle(HttpListenerRequest request)
 {
     if (request.Headers["Authorization"] != credentials) return Fail(401, "wrong API key or secret");
-    var parts = request.Url!.AbsolutePath[new Uri(prefix).AbsolutePath.Length..].Split('/');
+    var parts = request.Url!.AbsolutePath[basePath.Length..].Split('/');
     if (parts.Length != 4 || parts[0] != "tss" || parts[2] != "tx") return Fail(404, "unknown path");
     if (parts[1] != tssId) return Fail(404, "unknown TSS");
     transactions.TryGetValue(parts[3], out var tx);
