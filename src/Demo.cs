@@ -77,9 +77,9 @@ namespace DotnetSDKDemo {
             rest = csvContents.Length - index - 1;
             csvContents = csvContents.Substring(index + 1, rest);
 
-            // The last field has no trailing semicolon, so everything left is the amount; only
-            // CRLF is stripped, so a lone LF or trailing space stays in it.
-            amount = csvContents.Replace("\r\n", string.Empty);
+            // The last field has no trailing semicolon, so everything left is the amount, less the
+            // line ending and trailing spaces.
+            amount = csvContents.TrimEnd();
 
             //Start transaction
 			try {
