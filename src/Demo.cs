@@ -161,9 +161,7 @@ namespace DotnetSDKDemo {
 
         public static Fiskaly.Client.Models.FiskalyHttpResponse GetMetadata()
         {
-            string data = "{ \"destination_file\": \"/tmp/output.txt\"}";
-            byte[] binaryData = Encoding.UTF8.GetBytes(data);
-            // Fetches the now signed transaction; the built body above is not sent.
+            // Fetches the now signed transaction.
             var response = client.Request("GET", "/tss/" + TSS_ID + "/tx/" + TX_ID, null, null, null);
             metadata = Encoding.UTF8.GetString(response.Body);
             // Flattens the JSON into semicolon-separated tokens; commas or colons inside values
